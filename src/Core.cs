@@ -221,7 +221,7 @@ internal sealed class CommandWindow:NativeWindow,IDisposable{
  /// Parent -3 is HWND_MESSAGE, so this is a message-only window; its per-user caption lets another
  /// instance find and signal it.
  /// </summary>
- public CommandWindow(Action toggle){this.toggle=toggle;CreateHandle(new CreateParams{Caption=Caption,Parent=new IntPtr(-3)});
+ public CommandWindow(Action toggle){this.toggle=toggle;CreateHandle(new CreateParams{Caption=Caption,Parent=Environment.OSVersion.Platform==PlatformID.Win32NT?new IntPtr(-3):IntPtr.Zero});
   // 0x4000 is MOD_NOREPEAT, so holding the keys fires the toggle once.
   const uint Ctrl=0x0002,Alt=0x0001,N=0x4000|Ctrl|Alt,W=0x57,F10=0x79,F9=0x78;
   uint[] keys={W,F10,F9};string[] names={"Ctrl+Alt+W","Ctrl+Alt+F10","Ctrl+Alt+F9"};
@@ -233,6 +233,8 @@ internal sealed class CommandWindow:NativeWindow,IDisposable{
  /// hotkey.
  /// </summary>
  protected override void WndProc(ref Message m){if(m.Msg==0x0312||m.Msg==0x8001){toggle();return;}base.WndProc(ref m);}
- public void Dispose(){DesktopHost.UnregisterHotKey(Handle,1);DestroyHandle();}
+ // Mono's DestroyHandle takes every window for a control's and throws on this one, so off Windows the
+ // handle is only released.
+ public void Dispose(){DesktopHost.UnregisterHotKey(Handle,1);if(Environment.OSVersion.Platform==PlatformID.Win32NT)DestroyHandle();else ReleaseHandle();}
 }
 }
