@@ -253,7 +253,8 @@ namespace Dalnono {
         // The snapshot is cleared and nextFetch is reset so the new settings load at once.
         generation++; if (request!=null) request.Cancel(); snapshot=null; status="unconfigured"; error=""; Save(); nextFetch=DateTime.MinValue; Toast("设置已保存"); await RefreshFeed(); await RefreshNews();
       }
-      else if (a=="open") { string url=Data.Text(d,"url"); Uri uri; if (Uri.TryCreate(url,UriKind.Absolute,out uri) && uri.Scheme=="https" && string.IsNullOrEmpty(uri.UserInfo)) Process.Start(new ProcessStartInfo(uri.AbsoluteUri){UseShellExecute=true}); }
+      // Mono's shell execute does not hand a URL to the desktop's opener, so off Windows xdg-open is started.
+      else if (a=="open") { string url=Data.Text(d,"url"); Uri uri; if (Uri.TryCreate(url,UriKind.Absolute,out uri) && uri.Scheme=="https" && string.IsNullOrEmpty(uri.UserInfo)) Process.Start(Environment.OSVersion.Platform==PlatformID.Win32NT?new ProcessStartInfo(uri.AbsoluteUri){UseShellExecute=true}:new ProcessStartInfo("xdg-open","\""+uri.AbsoluteUri+"\"")); }
     }
 
     private async Task Activate(System.Collections.Generic.IDictionary<string,object> d) {
