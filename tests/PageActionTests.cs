@@ -10,8 +10,7 @@ namespace Dalnono.Tests {
 public class PageActionTests {
  static string Json(object o){return Data.Json.Serialize(o);}
  static string Add(string symbol,string name){return Json(new{action="add",symbol,name});}
- static string Save(string endpoint,string token="",int seconds=120,string news="http://127.0.0.1:1/v1/news",string newsToken="",string format="json",bool clearToken=false){
-  return Json(new{action="settings",endpoint,token,clearToken,refreshSeconds=seconds,newsEndpoint=news,newsToken,newsFormat=format,clearNewsToken=false});}
+ static string Save(string endpoint,string token="",int seconds=120,string news="http://127.0.0.1:1/v1/news",string newsToken="",string format="json",bool clearToken=false){return App.Save(endpoint,token,seconds,news,newsToken,format,clearToken);}
  static string[] Symbols(App app){return ((object[])((IDictionary<string,object>)app.State()["settings"])["stocks"]).Select(s=>(string)((IDictionary<string,object>)s)["symbol"]).ToArray();}
  static bool Flag(App app,string name){return (bool)((IDictionary<string,object>)app.State()["settings"])[name];}
 
