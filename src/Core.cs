@@ -219,7 +219,7 @@ internal sealed class CommandWindow:NativeWindow,IDisposable{
  public static string Caption{get{return "DalnonoWallpaper.Command."+Environment.UserName;}}
  /// <summary>
  /// Parent -3 is HWND_MESSAGE, so this is a message-only window; its per-user caption lets another
- /// instance find and signal it.
+ /// instance find and signal it. Mono can't make a window under HWND_MESSAGE, so off Windows it has no parent.
  /// </summary>
  public CommandWindow(Action toggle){this.toggle=toggle;CreateHandle(new CreateParams{Caption=Caption,Parent=Environment.OSVersion.Platform==PlatformID.Win32NT?new IntPtr(-3):IntPtr.Zero});
   // 0x4000 is MOD_NOREPEAT, so holding the keys fires the toggle once.

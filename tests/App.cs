@@ -11,7 +11,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization=true)]
 namespace Dalnono.Tests {
-/// <summary>Starts the program as its Main does, on a UI thread of its own, and works it through the WebView2 stand-in's two boxes.</summary>
+/// <summary>Starts the program as its Main does, on the tests' UI thread, and works it through the WebView2 stand-in's two boxes.</summary>
 sealed class App:IDisposable{
  public readonly string Dir;public WallpaperForm Form;readonly ManualResetEventSlim ended=new ManualResetEventSlim();TextBox posted,input;
  // One UI thread runs every start in turn: Mono's WindowsFormsSynchronizationContext posts every await's
