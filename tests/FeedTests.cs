@@ -12,7 +12,7 @@ using Xunit;
 namespace Dalnono.Tests {
 public class FeedTests {
  static int FreePort(){var l=new TcpListener(IPAddress.Loopback,0);l.Start();int port=((IPEndPoint)l.LocalEndpoint).Port;l.Stop();return port;}
- internal static string Feed(double price){string now=DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+ static string Feed(double price){string now=DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
   return "{\"schemaVersion\":1,\"source\":\"T\",\"asOf\":\""+now+"\",\"delayMinutes\":0,\"quotes\":[{\"symbol\":\"SH600519\",\"price\":"+price+",\"previousClose\":90,\"asOf\":\""+now+"\"}]}";}
  static IDictionary<string,object> Map(object o){return (IDictionary<string,object>)o;}
  static object[] Items(App app,string part,string list){var p=app.State()[part];return p==null?new object[0]:(object[])Map(p)[list];}

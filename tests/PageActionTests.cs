@@ -10,7 +10,6 @@ namespace Dalnono.Tests {
 public class PageActionTests {
  static string Json(object o){return Data.Json.Serialize(o);}
  static string Add(string symbol,string name){return Json(new{action="add",symbol,name});}
- static string Save(string endpoint,string token="",int seconds=120,string news="http://127.0.0.1:1/v1/news",string newsToken="",string format="json",bool clearToken=false){return App.Save(endpoint,token,seconds,news,newsToken,format,clearToken);}
  static string[] Symbols(App app){return ((object[])((IDictionary<string,object>)app.State()["settings"])["stocks"]).Select(s=>(string)((IDictionary<string,object>)s)["symbol"]).ToArray();}
  static bool Flag(App app,string name){return (bool)((IDictionary<string,object>)app.State()["settings"])[name];}
 
@@ -30,15 +29,15 @@ public class PageActionTests {
 
  [Fact] public void SettingsKeepTokensProtectedDropThemOnNewEndpointAndRefuseBadInput(){
   using(var app=new App(true)){
-   foreach(var c in new[]{Tuple.Create(Save("http://example.com/v1/feed"),"接口必须使用HTTPS；本机开发地址可使用HTTP"),Tuple.Create(Save("",seconds:29),"刷新间隔为30–3600秒"),
-     Tuple.Create(Save("",seconds:3601),"刷新间隔为30–3600秒"),Tuple.Create(Save("",format:""),"请选择新闻格式"),Tuple.Create(Save("",token:"a\nb"),"访问凭证格式不正确")}){app.Send(c.Item1);Assert.Equal(c.Item2,app.Toast());}
-   app.Send(Save("http://127.0.0.1:1/v1/feed","secret-quote",newsToken:"secret-news"));Assert.Equal("设置已保存",app.Toast());
+   foreach(var c in new[]{Tuple.Create(App.Save("http://example.com/v1/feed"),"接口必须使用HTTPS；本机开发地址可使用HTTP"),Tuple.Create(App.Save("",seconds:29),"刷新间隔为30–3600秒"),
+     Tuple.Create(App.Save("",seconds:3601),"刷新间隔为30–3600秒"),Tuple.Create(App.Save("",format:""),"请选择新闻格式"),Tuple.Create(App.Save("",token:"a\nb"),"访问凭证格式不正确")}){app.Send(c.Item1);Assert.Equal(c.Item2,app.Toast());}
+   app.Send(App.Save("http://127.0.0.1:1/v1/feed","secret-quote",newsToken:"secret-news"));Assert.Equal("设置已保存",app.Toast());
    string file=File.ReadAllText(Path.Combine(app.Dir,"settings.json"));var saved=Data.Json.Deserialize<Settings>(file);
    Assert.DoesNotContain("secret",file);Assert.Equal("secret-quote",Data.Unprotect(saved.protectedToken));Assert.Equal("secret-news",Data.Unprotect(saved.protectedNewsToken));Assert.Equal(120,saved.refreshSeconds);
    Assert.True(Flag(app,"tokenConfigured")&&Flag(app,"newsConfigured"));Assert.DoesNotContain("secret",Json(app.State()));
-   app.Send(Save("http://127.0.0.1:1/v1/feed",clearToken:true));Assert.False(Flag(app,"tokenConfigured"));Assert.True(Flag(app,"newsConfigured"));
-   app.Send(Save("http://127.0.0.1:1/v1/feed","t2"));Assert.True(Flag(app,"tokenConfigured"));
-   app.Send(Save("http://127.0.0.1:2/v1/feed",news:"http://127.0.0.1:2/v1/news"));Assert.False(Flag(app,"tokenConfigured")||Flag(app,"newsConfigured"));
+   app.Send(App.Save("http://127.0.0.1:1/v1/feed",clearToken:true));Assert.False(Flag(app,"tokenConfigured"));Assert.True(Flag(app,"newsConfigured"));
+   app.Send(App.Save("http://127.0.0.1:1/v1/feed","t2"));Assert.True(Flag(app,"tokenConfigured"));
+   app.Send(App.Save("http://127.0.0.1:2/v1/feed",news:"http://127.0.0.1:2/v1/news"));Assert.False(Flag(app,"tokenConfigured")||Flag(app,"newsConfigured"));
   }
  }
 
@@ -64,6 +63,7 @@ public class PageActionTests {
   using(var app=new App(false)){
    dir=app.Dir;app.Send("{\"action\":\"add\",\"symbol\":\"600036\"}");Assert.Equal("请点击桌面右下角的操作入口进入交互",app.Toast());Assert.Equal(3,Symbols(app).Length);
    app.Send("{\"action\":\"interact\"}");app.Send("{\"action\":\"backupAccount\"}");Assert.Equal("开通码账号请保管运营方提供的原始开通码",app.Toast());
+   // backupAccount's toast comes between, so each billing action's own toast is what is read.
    foreach(var a in new[]{"plans","trial","purchase","orderStatus","activate"}){app.Send("{\"action\":\"backupAccount\"}");app.Send("{\"action\":\""+a+"\"}");Assert.Equal("免费版无需开通或付款",app.Toast());}
   }
   var settings=Data.Json.Deserialize<Settings>(File.ReadAllText(Path.Combine(dir,"settings.json")));settings.protectedRegistrationKey=Data.Protect("recovery-key");
