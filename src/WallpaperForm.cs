@@ -222,8 +222,8 @@ namespace Dalnono {
       else if (a=="wallpaper") Attach();
       else if (a=="exit") Close();
       else if (a=="pause") { manualPause=!manualPause; Broadcast(); }
-      else if (a=="refresh") { if (DateTime.UtcNow<nextFetch.AddSeconds(-settings.refreshSeconds+5)) Toast("请稍候再刷新"); else await RefreshFeed(); }
-      else if (a=="refreshNews") { if (DateTime.UtcNow<nextNews.AddSeconds(-55)) Toast("请稍候再刷新资讯"); else await RefreshNews(); }
+      else if (a=="refresh") { if (DateTime.UtcNow.AddSeconds(settings.refreshSeconds-5)<nextFetch) Toast("请稍候再刷新"); else await RefreshFeed(); }
+      else if (a=="refreshNews") { if (DateTime.UtcNow.AddSeconds(55)<nextNews) Toast("请稍候再刷新资讯"); else await RefreshNews(); }
       else if (a=="add") { var symbol=Data.Normalize(Data.Text(d,"symbol")); var name=Data.Text(d,"name").Trim(); if (name.Length>24) throw new ArgumentException("股票名称不超过24个字"); if (settings.stocks.Any(s=>s.symbol==symbol)) throw new ArgumentException("这只股票已在自选列表"); if (settings.stocks.Count>=30) throw new ArgumentException("最多添加30只自选股"); settings.stocks.Add(new Stock{symbol=symbol,name=string.IsNullOrWhiteSpace(name)?symbol:name}); Save(); Toast("已添加到自选股"); nextFetch=DateTime.MinValue; }
       else if (a=="remove") { var symbol=Data.Normalize(Data.Text(d,"symbol")); settings.stocks.RemoveAll(s=>s.symbol==symbol); Save(); }
       else if (a=="settings") {
@@ -243,7 +243,7 @@ namespace Dalnono {
         // a different host. A token typed in the same message is stored again on the next line.
         if (newsEndpoint!=settings.newsEndpoint || Data.Text(d,"clearNewsToken")=="True") settings.protectedNewsToken="";
         if (newsToken.Length>0) settings.protectedNewsToken=Data.Protect(newsToken);
-        settings.newsEndpoint=newsEndpoint; settings.newsFormat=newsFormat; settings.newsConfigured=true; newsSnapshot=null; newsStatus="unconfigured"; newsError=""; if (newsRequest!=null) newsRequest.Cancel();
+        settings.newsEndpoint=newsEndpoint; settings.newsFormat=newsFormat; settings.newsConfigured=true; newsSnapshot=null; newsStatus="unconfigured"; newsError=""; if (newsRequest!=null) newsRequest.Cancel(); nextNews=DateTime.MinValue;
         settings.endpoint=endpoint; settings.refreshSeconds=seconds;
         // Changing the quote endpoint clears the token, the account fields and the purchase
         // identity, because all of them belong to the old service.
