@@ -5,7 +5,6 @@ using System.IO;
 
 namespace Dalnono {
  internal static class Program {
-  private static ThreadExceptionEventHandler threadExceptionHandler;
   [STAThread] static void Main(string[] args) {
    // A later --data-dir wins; a flag given as the last argument has no value and is ignored.
    string baseDir=AppDomain.CurrentDomain.BaseDirectory;Data.DirectoryPath=Path.Combine(baseDir,"data");for(int i=0;i<args.Length-1;i++){if(args[i]=="--data-dir"){Data.DirectoryPath=Path.GetFullPath(args[i+1]);}}
