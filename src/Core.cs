@@ -117,8 +117,8 @@ public static class Data {
   threw=false;try{Endpoint("http://example.com/feed");}catch{threw=true;}ok(threw,"insecure remote endpoint rejected");ok(Endpoint("http://127.0.0.1:8765/feed").IsLoopback,"local fixture allowed");
   ok(Unprotect(Protect("self-test-token"))=="self-test-token","DPAPI round trip");ok(!Json.Serialize(PublicSettings(new Settings{protectedToken="secret"})).Contains("secret"),"secret not sent to UI");
   threw=false;try{Snapshot("{\"schemaVersion\":1}");}catch{threw=true;}ok(threw,"missing provenance rejected");
-  string ok_text="{\"schemaVersion\":1,\"source\":\"LOCAL TEST\",\"asOf\":\"2026-01-01T00:00:00Z\",\"delayMinutes\":15,\"quotes\":[{\"symbol\":\"SH600519\",\"price\":100,\"previousClose\":90,\"asOf\":\"2026-01-01T00:00:00Z\",\"series\":[90,100]}]}";ok(Snapshot(ok_text)!=null,"valid fixture accepted");
-  threw=false;try{Snapshot(ok_text.Replace("\"price\":100","\"price\":-1"));}catch{threw=true;}ok(threw,"negative quote rejected");
+  string fixture="{\"schemaVersion\":1,\"source\":\"LOCAL TEST\",\"asOf\":\"2026-01-01T00:00:00Z\",\"delayMinutes\":15,\"quotes\":[{\"symbol\":\"SH600519\",\"price\":100,\"previousClose\":90,\"asOf\":\"2026-01-01T00:00:00Z\",\"series\":[90,100]}]}";ok(Snapshot(fixture)!=null,"valid fixture accepted");
+  threw=false;try{Snapshot(fixture.Replace("\"price\":100","\"price\":-1"));}catch{threw=true;}ok(threw,"negative quote rejected");
   threw=false;try{Time("2026-01-01T00:00:00");}catch{threw=true;}ok(threw,"timezone required");threw=false;try{Time("2099-01-01T00:00:00Z");}catch{threw=true;}ok(threw,"future data rejected");
   // The persistence checks run in a subfolder, and DirectoryPath is restored in finally so real
   // settings are never touched.
@@ -223,11 +223,11 @@ internal sealed class CommandWindow:NativeWindow,IDisposable{
  /// </summary>
  public CommandWindow(Action toggle){this.toggle=toggle;CreateHandle(new CreateParams{Caption=Caption,Parent=Environment.OSVersion.Platform==PlatformID.Win32NT?new IntPtr(-3):IntPtr.Zero});
   // 0x4000 is MOD_NOREPEAT, so holding the keys fires the toggle once.
-  const uint Ctrl=0x0002,Alt=0x0001,N=0x4000|Ctrl|Alt,W=0x57,F10=0x79,F9=0x78;
+  const uint Ctrl=0x0002,Alt=0x0001,Modifiers=0x4000|Ctrl|Alt,W=0x57,F10=0x79,F9=0x78;
   uint[] keys={W,F10,F9};string[] names={"Ctrl+Alt+W","Ctrl+Alt+F10","Ctrl+Alt+F9"};
   // Tries each shortcut in turn under the same id 1 and keeps the first one free; if all fail
   // Shortcut stays empty and only the 0x8001 message can toggle.
-  for(int i=0;i<keys.Length;i++){if(DesktopHost.RegisterHotKey(Handle,1,N,keys[i])){Shortcut=names[i];break;}Data.Log("Hotkey registration error="+Marshal.GetLastWin32Error()+" candidate="+names[i]);}}
+  for(int i=0;i<keys.Length;i++){if(DesktopHost.RegisterHotKey(Handle,1,Modifiers,keys[i])){Shortcut=names[i];break;}Data.Log("Hotkey registration error="+Marshal.GetLastWin32Error()+" candidate="+names[i]);}}
  /// <summary>
  /// 0x0312 is WM_HOTKEY; 0x8001 is an app-defined message that triggers the same toggle without a
  /// hotkey.
