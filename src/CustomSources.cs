@@ -15,7 +15,7 @@ namespace Dalnono
     {
         public static object Parse(string body, string format)
         {
-            return format == "rss" ? (object)Rss(body) : Data.NewsSnapshot(body);
+            return format == "rss" ? Rss(body) : Data.NewsSnapshot(body);
         }
 
         public static IDictionary<string, object> Rss(string body)

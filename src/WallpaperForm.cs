@@ -312,7 +312,7 @@ namespace Dalnono {
       // a response that arrives after such a change is dropped instead of overwriting newer state.
       busy=true; int my=generation; status="loading"; Broadcast(); request=new CancellationTokenSource();
       try {
-          var uri=Data.Endpoint(settings.endpoint); var b=new UriBuilder(uri); string q=b.Query.TrimStart('?');
+          var b=new UriBuilder(Data.Endpoint(settings.endpoint)); string q=b.Query.TrimStart('?');
           q=q.Length>0?q+"&":""; b.Query=q+"symbols="+Uri.EscapeDataString(string.Join(",",settings.stocks.Select(s=>s.symbol).Concat(new[]{"SH000001","SZ399001","SZ399006"})));
           using (var req=new HttpRequestMessage(HttpMethod.Get,b.Uri)) {
           if (!string.IsNullOrEmpty(settings.protectedToken)) req.Headers.Authorization=new AuthenticationHeaderValue("Bearer",Data.Unprotect(settings.protectedToken));
@@ -497,7 +497,7 @@ namespace Dalnono {
       if(token.Length>4096 || token.IndexOfAny(new[]{'\r','\n'})>=0) throw new ArgumentException("凭证格式不正确");
       // An empty token reuses the saved one only when testing the endpoint that is already saved.
       // A new endpoint is tested without credentials unless a token is given.
-      if(token.Length==0&&Data.Text(d,"clearToken")!="True"&&endpoint==(kind=="news"?settings.newsEndpoint:settings.endpoint)){var protectedToken=kind=="news"?settings.protectedNewsToken:settings.protectedToken;token=Data.Unprotect(protectedToken);}
+      if(token.Length==0&&Data.Text(d,"clearToken")!="True"&&endpoint==(kind=="news"?settings.newsEndpoint:settings.endpoint))token=Data.Unprotect(kind=="news"?settings.protectedNewsToken:settings.protectedToken);
       // A single test symbol is appended to any existing query string, keeping the parameters
       // already there.
       if(kind!="news"){var b=new UriBuilder(uri);b.Query=(b.Query.Length>1?b.Query.Substring(1)+"&":"")+"symbols=SH600519";uri=b.Uri;}
